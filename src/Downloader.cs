@@ -67,8 +67,7 @@ namespace SocialRipper {
         public async Task<DownloadResult> Download(string url, string folder, int quality, CancellationToken token,
             Action<double, string> progress, Action<string> title, Action<VideoMetadata> details) {
             if (quality < 0 || quality >= Formats.Length) throw new ArgumentException("Choose a quality from the list.");
-            VideoMetadata metadata = null;
-            string path = null;
+            string shown = null, path = null;
             // The post's details are printed as JSON before the download and the final path after
             // any merge, so each stdout line is either one of those or a progress line.
             string arguments = "--newline --progress --no-playlist --encoding utf-8 -f " + ProcessTools.Quote(Formats[quality]) + merge +
@@ -77,11 +76,11 @@ namespace SocialRipper {
             await Run(arguments, token, line => {
                 Match match = ProgressLine.Match(line);
                 if (match.Success) progress(double.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture), line.Substring(10).Trim());
-                else if (line.StartsWith("{")) { metadata = Parse(line); title(metadata.DisplayTitle(url)); details(metadata); }
+                else if (line.StartsWith("{")) { VideoMetadata metadata = Parse(line); shown = metadata.DisplayTitle(url); title(shown); details(metadata); }
                 else if (line.Length > 0 && !line.StartsWith("[")) path = line;
             });
             if (path == null || !File.Exists(path)) throw new IOException("No video file was produced. Try another quality.");
-            return new DownloadResult { Path = path, Title = metadata == null ? null : metadata.DisplayTitle(url) };
+            return new DownloadResult { Path = path, Title = shown };
         }
 
         public async Task<VideoMetadata> GetMetadata(string url, CancellationToken token) {
