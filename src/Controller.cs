@@ -296,7 +296,7 @@ namespace SocialRipper {
             using(var stream=File.OpenRead(path)){
                 var previewSession=(Session)new DataContractJsonSerializer(typeof(Session)).ReadObject(stream);
                 jobs.Clear();
-                foreach(Job j in previewSession.Jobs){var found=thumbnails.Find(j.Url);if(found!=null)j.ThumbnailPath=found;j.Title=Regex.Replace(Path.GetFileNameWithoutExtension(j.Title??""),@"\s*\[[^\]]+\]$","");jobs.Add(j);}
+                foreach(Job j in previewSession.Jobs){var found=thumbnails.Find(j.Url);if(found!=null)j.ThumbnailPath=found;if(!string.IsNullOrEmpty(j.Title)&&Regex.IsMatch(j.Title,@"\.(mp4|mkv|webm|mov)$",RegexOptions.IgnoreCase))j.Title=Regex.Replace(Path.GetFileNameWithoutExtension(j.Title),@"\s*\[[^\]]+\]$","");jobs.Add(j);}
             }
             if(jobs.Count>0)Get<ListBox>("Jobs").SelectedIndex=0;
             Refresh();
