@@ -49,13 +49,13 @@ namespace SocialRipper {
      // The window is never shown in preview, so layout is forced by hand at the requested size
      // before rendering.
      w.Width = width; w.Height = height; w.Measure(new System.Windows.Size(width, height)); w.Arrange(new System.Windows.Rect(0, 0, width, height)); w.UpdateLayout();
-     var root2 = (System.Windows.FrameworkElement)w.Content;
-     root2.Measure(new System.Windows.Size(width, height)); root2.Arrange(new System.Windows.Rect(0, 0, width, height)); root2.UpdateLayout();
+     var content = (System.Windows.FrameworkElement)w.Content;
+     content.Measure(new System.Windows.Size(width, height)); content.Arrange(new System.Windows.Rect(0, 0, width, height)); content.UpdateLayout();
      var bitmap = new RenderTargetBitmap(width, height, 96, 96, PixelFormats.Pbgra32);
      // The dark backdrop is rendered first, so transparent areas of the window come out on that
      // color.
      var backdrop = new DrawingVisual(); using (var c = backdrop.RenderOpen()) c.DrawRectangle(new SolidColorBrush(Color.FromRgb(16, 16, 23)), null, new System.Windows.Rect(0, 0, width, height));
-     bitmap.Render(backdrop); bitmap.Render(root2);
+     bitmap.Render(backdrop); bitmap.Render(content);
      var encoder = new PngBitmapEncoder(); encoder.Frames.Add(BitmapFrame.Create(bitmap)); using (var stream = File.Create(args[1])) encoder.Save(stream);
      return 0;
     }
